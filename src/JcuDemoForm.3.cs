@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
+using System.IO;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Net.Sockets;
@@ -170,7 +171,7 @@ namespace JcuDemo
 				{
 					this.PortNumText = this.ComListBox.Text;
 					this.ConnectMode = 1;
-					this.DispImageBox.Image = Image.FromFile(this.PathData + "\\JcuDemoImg2.jpg");
+					this.DispImageBox.Image = Image.FromFile(this.PathData + "/JcuDemoImg2.jpg");
 					this.UsrMsgLbl.Text = "Reset bord";
 				}
 			}
@@ -239,7 +240,7 @@ namespace JcuDemo
 				if (this.ConnectMode == 2)
 				{
 					this.UsrMsgLbl.Text = "Reconnecting...";
-					this.DispImageBox.Image = Image.FromFile(this.PathData + "\\JcuDemoImg3.jpg");
+					this.DispImageBox.Image = Image.FromFile(this.PathData + "/JcuDemoImg3.jpg");
 					this.ComListBox.Enabled = false;
 				}
 			}
@@ -256,7 +257,7 @@ namespace JcuDemo
 						this.serialPort1.PortName = this.PortNumText;
 						this.serialPort1.Open();
 						this.ConnectMode = 3;
-						this.DispImageBox.Image = Image.FromFile(this.PathData + "\\JcuDemoImg4.jpg");
+						this.DispImageBox.Image = Image.FromFile(this.PathData + "/JcuDemoImg4.jpg");
 						this.Discon_button.Visible = true;
 					}
 					num6++;
@@ -267,6 +268,74 @@ namespace JcuDemo
 			{
 				this.UsrMsgLbl.Text = "Connected";
 			}
+		}
+
+		// The board sends whole JPEG images back to back: each runs from FF D8 to FF D9. While waiting
+		// for a start marker (ImageRcvInfo 0) only the last byte is kept, so that a marker split
+		// between two reads is still found.
+		private void serialPort1_DataReceived(object sender, SerialDataReceivedEventArgs e)
+		{
+			byte[] buffer = new byte[this.serialPort1.BytesToRead];
+			this.DataSize = this.serialPort1.Read(buffer, 0, buffer.Length);
+			this.RcvBpsNum += this.DataSize;
+			for (int i = 0; i < this.DataSize; i++)
+			{
+				bool marker = this.RcvImageSize > 0 && this.RcvImgData[this.RcvImageSize - 1] == 0xFF;
+				if (this.ImageRcvInfo == 0 && !(marker && buffer[i] == 0xD8))
+				{
+					this.RcvImageSize = 0;
+				}
+				else
+				{
+					this.ImageRcvInfo = 1;
+				}
+				if (this.RcvImageSize == this.RcvImgData.Length)
+				{
+					Array.Resize(ref this.RcvImgData, this.RcvImageSize * 2);
+				}
+				this.RcvImgData[this.RcvImageSize++] = buffer[i];
+				if (this.ImageRcvInfo == 1 && marker && buffer[i] == 0xD9)
+				{
+					this.ShowImage();
+				}
+			}
+		}
+
+		private void ShowImage()
+		{
+			byte[] image = new byte[this.RcvImageSize];
+			Array.Copy(this.RcvImgData, image, this.RcvImageSize);
+			this.ImageRcvInfo = 0;
+			this.RcvImageSize = 0;
+			this.RcvDataNum++;
+			if (this.FileWrite == 1)
+			{
+				File.WriteAllBytes(this.PathData + "/JcuDemoRec" + this.FileNum + ".jpg", image);
+				this.FileNum++;
+			}
+			JcuDemoForm.DispImg = Image.FromStream(new MemoryStream(image));
+			MethodInvoker show = delegate
+			{
+				this.DispImageBox.Image = JcuDemoForm.DispImg;
+			};
+			if (this.SyncMode == 1)
+			{
+				this.Invoke(show);
+			}
+			else
+			{
+				this.BeginInvoke(show);
+			}
+		}
+
+		private void Discon_button_Click(object sender, EventArgs e)
+		{
+			this.serialPort1.Close();
+			this.ConnectMode = 0;
+			this.ImageRcvInfo = 0;
+			this.ComListBox.Enabled = true;
+			this.Discon_button.Visible = false;
+			this.UsrMsgLbl.Text = "Select Port";
 		}
 
 		private void JcuDemoForm_FormClosing(object sender, FormClosingEventArgs e)

@@ -1,5 +1,7 @@
+using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.IO;
 using System.IO.Ports;
 using System.Windows.Forms;
 using System.Net.Sockets;
@@ -83,5 +85,12 @@ namespace JcuDemo
 		private Button Discon_button;
 
 		private Label SyncModelabel;
+
+		public JcuDemoForm()
+		{
+			this.InitializeComponent();
+			this.PathData = Path.GetDirectoryName(new Uri(typeof(JcuDemoForm).Assembly.CodeBase).LocalPath);
+			this.RcvImgData = new byte[65536];
+		}
 	}
 }
