@@ -255,7 +255,15 @@ namespace JcuDemo
 					if (array[num6] == this.PortNumText)
 					{
 						this.serialPort1.PortName = this.PortNumText;
-						this.serialPort1.Open();
+						try
+						{
+							this.serialPort1.Open();
+						}
+						catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+						{
+							// Listed but not ready yet, or busy: it is tried again on the next tick.
+							break;
+						}
 						this.ConnectMode = 3;
 						this.DispImageBox.Image = Image.FromFile(this.PathData + "/JcuDemoImg4.jpg");
 						this.Discon_button.Visible = true;

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
@@ -75,6 +76,29 @@ namespace JcuDemo.Tests
 			Assert.Equal(2, this.form.ConnectMode);
 			list.SelectedItem = "COM98";
 			Assert.Equal("COM99", this.form.PortNumText);
+		}
+
+		[Fact]
+		public void PortListedButNotReadyIsTriedAgain()
+		{
+			// Listed again after the reset, but no serial device yet: opening it fails.
+			const string device = "/dev/ttyACM9";
+			ListBox list = FormTests.Field<ListBox>(this.form, "ComListBox");
+			list.Items.Add(device);
+			list.SelectedItem = device;
+			FormTests.Tick(this.form);
+			File.WriteAllBytes(device, new byte[0]);
+			try
+			{
+				FormTests.Tick(this.form);
+			}
+			finally
+			{
+				File.Delete(device);
+			}
+			Assert.Equal(2, this.form.ConnectMode);
+			Assert.False(FormTests.Field<SerialPort>(this.form, "serialPort1").IsOpen);
+			Assert.Equal("Reconnecting...", this.Text("UsrMsgLbl"));
 		}
 
 		[Fact]
