@@ -183,7 +183,6 @@ namespace JcuDemo
 
 		private void timer1_Tick(object sender, EventArgs e)
 		{
-			string[] array = null;
 			string[] portNames = null;
 			// Adding the previous tick's counts to this tick's counts gives a one-second window
 			// from two 500 ms ticks. For example, 20 + 25 frames gives 45 fps, and 300000 bytes
@@ -248,11 +247,11 @@ namespace JcuDemo
 			// soon as it is listed again.
 			if (this.ConnectMode == 2)
 			{
-				array = SerialPort.GetPortNames();
-				int num6 = 0;
-				while (num6 < array.Length)
+				portNames = SerialPort.GetPortNames();
+				int i = 0;
+				while (i < portNames.Length)
 				{
-					if (array[num6] == this.PortNumText)
+					if (portNames[i] == this.PortNumText)
 					{
 						this.serialPort1.PortName = this.PortNumText;
 						try
@@ -268,7 +267,7 @@ namespace JcuDemo
 						this.DispImageBox.Image = Image.FromFile(this.PathData + "/JcuDemoImg4.jpg");
 						this.Discon_button.Visible = true;
 					}
-					num6++;
+					i++;
 				}
 			}
 			// "Connected" is shown only once data actually arrives, not when the port opens.
