@@ -385,9 +385,8 @@ namespace JcuDemo
 
 		private void RecBtn_CheckedChanged(object sender, EventArgs e)
 		{
-			bool obj = true;
 			// FileWrite follows the toggle: 1 while Rec. is pressed in, 0 otherwise.
-			if (this.RecBtn.Checked == obj)
+			if (this.RecBtn.Checked)
 			{
 				this.FileWrite = 1;
 			}
